@@ -1,0 +1,16 @@
+using System;
+
+namespace Velretra.Error
+{
+    public class NewErrorEventArgs : EventArgs
+    {
+        public Exception Exception { get; private set; }
+        public string Message { get; private set; }
+
+        public NewErrorEventArgs(Exception ex, string message)
+        {
+            Exception = ex;
+            Message = message;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Velretra.UI.Common
+{
+    public interface IDialogService
+    {
+        void ShowErrorDialog(string message);
+    }
+}

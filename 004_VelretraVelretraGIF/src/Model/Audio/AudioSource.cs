@@ -1,0 +1,6 @@
+namespace Velretra.VelretraGIF.Model.Audio {
+    public enum AudioSource {
+        System,
+        Mic,
+    }
+}

@@ -1,0 +1,14 @@
+namespace Velretra.VelretraGIF.Model.Capture
+{
+    public class Scale
+    {
+        public double X { get; private set; }
+        public double Y { get; private set; }
+
+        public Scale(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
+namespace Velretra.VelretraGIF.UI.AutoRecording.Icon
+{
+    internal class StandardRecordingIconSource : IRecordingIconSource
+    {
+        public ImageSource ImageOn { get; } = new BitmapImage(new Uri("pack://application:,,,/Resources/VelretraInstantReplay.ico"));
+        public ImageSource ImageOff { get; } = new BitmapImage(new Uri("pack://application:,,,/Resources/VelretraInstantReplay.ico"));
+    }
+}

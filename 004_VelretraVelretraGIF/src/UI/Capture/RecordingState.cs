@@ -1,0 +1,8 @@
+namespace Velretra.VelretraGIF.UI.Capture {
+    public enum RecordingState {
+        Recording,
+        Pausing,
+        Paused,
+        Cancelling
+    }
+}

@@ -1,0 +1,6 @@
+namespace Velretra.VelretraGIF.UI.Init {
+    public enum EnvironmentCheckResult {
+        Supported,
+        Unsupported
+    }
+}
