@@ -1,0 +1,8 @@
+namespace Velretra.Base
+{
+    public interface IPathProvider
+    {
+        string GetTempFilePath(string extension);
+        string GetAssemblyContainingDirectory();
+    }
+}
