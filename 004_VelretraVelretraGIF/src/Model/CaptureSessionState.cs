@@ -28,7 +28,7 @@ namespace Velretra.VelretraGIF.Model
 
         public class WatingForFinish : CaptureSessionState
         {
-            public Velretra.Model.ImageUrl ImageUrl { get; set; }
+            public Velretra.Model.ImageURL ImageUrl { get; set; }
 
             public bool OpenBrowser { get; set; }
         }

@@ -34,7 +34,7 @@ namespace Velretra.VelretraGIF.Model.Audio
         {
             foreach (var ar in _audioRecorders)
             {
-                if (ar is AudioRecorder && (source == AudioSource.Screen))
+                if (ar is AudioRecorder && (source == AudioSource.System))
                     ar.SetMuted(isMuted);
                 else if (ar is MicRecorder && (source == AudioSource.Mic))
                     ar.SetMuted(isMuted);

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 
 namespace Velretra.VelretraGIF.Model.Audio {
     public enum RecordingState {
+        Initializing,
         Stopped,
         Recording,
         Paused,

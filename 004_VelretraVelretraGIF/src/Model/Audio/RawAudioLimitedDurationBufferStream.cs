@@ -2,6 +2,7 @@ using System;
 
 using NAudio.Wave;
 
+using Velretra.VelretraGIF.Model.AutoRecording;
 using Velretra.VelretraGIF.Model.Capture;
 
 namespace Velretra.VelretraGIF.Model.Audio

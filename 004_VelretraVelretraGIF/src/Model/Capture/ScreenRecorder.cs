@@ -1,4 +1,5 @@
 using Velretra.VelretraGIF.Model.Audio;
+using Velretra.VelretraGIF.Model.AutoRecording;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -77,14 +78,24 @@ namespace Velretra.VelretraGIF.Model.Capture
         private readonly IScreenCapturer _screenCapturer;
         private readonly MotionJpegWriter _motionJpegWriter;
         private readonly AggregateAudioRecorder _audioRecorder;
+        private readonly TimeSpan? _limitDuration;
         private volatile int _frameCount;
         private Task _loopTask;
 
-        public ScreenRecorder(IScreenCapturer screenCapturer, MotionJpegWriter motionJpegWriter)
+        /// <param name="limitDuration">指定すると、最後のこの長さだけを残す（インスタントリプレイ）</param>
+        public ScreenRecorder(IScreenCapturer screenCapturer, MotionJpegWriter motionJpegWriter, TimeSpan? limitDuration = null)
         {
             _screenCapturer = screenCapturer;
             _motionJpegWriter = motionJpegWriter;
+            _limitDuration = limitDuration;
             _audioRecorder = new AggregateAudioRecorder();
+        }
+
+        private IAudioBufferStream CreateAudioBufferStream(NAudio.Wave.WaveFormat waveFormat, AudioSource audioSource)
+        {
+            return _limitDuration.HasValue
+                ? new RawAudioLimitedDurationBufferStream(_limitDuration.Value, waveFormat, audioSource)
+                : (IAudioBufferStream)new RawAudioBufferStream(waveFormat, audioSource);
         }
 
         protected virtual void OnPropertyChanged(string name)
@@ -110,7 +121,7 @@ namespace Velretra.VelretraGIF.Model.Capture
                 {
                     case AudioSource.System:
                     {
-                        var recorder = new AudioRecorder((waveFormat, audioSource) => new RawAudioBufferStream(waveFormat, audioSource));
+                        var recorder = new AudioRecorder(CreateAudioBufferStream);
                         recorder.SetMuted(!record);
                         SystemSoundLevel = SoundLevel.Low;
 
@@ -143,7 +154,7 @@ namespace Velretra.VelretraGIF.Model.Capture
                     }
                     case AudioSource.Mic:
                     {
-                        var recorder = new MicRecorder((waveFormat, audioSource) => new RawAudioBufferStream(waveFormat, audioSource));
+                        var recorder = new MicRecorder(CreateAudioBufferStream);
                         recorder.SetMuted(!record);
                         MicSoundLevel = SoundLevel.Low;
 
@@ -184,7 +195,7 @@ namespace Velretra.VelretraGIF.Model.Capture
 
             _captureArea = area;
             _maxRecordingTime = maxRecordingTime;
-            _motionJpegWriter.StartWriting(new MemoryBufferStream<TimeBuffer>());
+            _motionJpegWriter.StartWriting(_limitDuration.HasValue ? new LimitedDurationBufferStream<TimeBuffer>(_limitDuration.Value) : new SimpleBufferStream<TimeBuffer>());
             _elapsedTime = TimeSpan.Zero;
             _frameCount = 0;
 
@@ -240,7 +251,7 @@ namespace Velretra.VelretraGIF.Model.Capture
                 (await _audioRecorder.StopRecording())
                 .Where(x => x != null)
                 .ToList();
-            MotionJpegWriter.RecordingInfo recordingInfo = await _motionJpegWriter.FinishWriting(ElapsedTime, audioBufferStreams, null);
+            MotionJpegWriter.RecordingInfo recordingInfo = await _motionJpegWriter.FinishWriting(_limitDuration < ElapsedTime ? _limitDuration.Value : ElapsedTime, audioBufferStreams, null);
 
             var video = new RecordedVideo(
                 RecordedVideo.EncodingFormat.Mjpg,

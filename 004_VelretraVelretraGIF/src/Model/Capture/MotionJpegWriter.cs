@@ -3,20 +3,23 @@ using Velretra.VelretraGIF.Model.AutoRecording;
 using SharpAvi;
 using SharpAvi.Output;
 using System;
+using System.Collections.Generic;
+using Velretra.VelretraGIF.Model.Audio;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Threading.Tasks;
 
 namespace Velretra.VelretraGIF.Model.Capture
 {
-	public class MotionJPEGWriter : IDisposable
+	public class MotionJpegWriter : IDisposable
 	{
 		public class RecordingInfo
 		{
 			public double Fps { get; set; }
 			public TimeSpan ElapsedTime { get; set; }
 			public string VideoPath { get; set; }
-			public string AudioPath { get; set; }
+			public string SystemAudioPath { get; set; }
+			public string MicAudioPath { get; set; }
 		}
 		
 		private readonly IPathProvider _pathProvider;
@@ -28,7 +31,7 @@ namespace Velretra.VelretraGIF.Model.Capture
 		private volatile int _videoHeight;
 		private Task _addFrameTask;
 
-		public MotionJPEGWriter(IPathProvider pathProvider)
+		public MotionJpegWriter(IPathProvider pathProvider)
 		{
 			_pathProvider = pathProvider;
 			_writing = false;
@@ -117,7 +120,7 @@ namespace Velretra.VelretraGIF.Model.Capture
 			_addingFrame = false;
 		}
 
-		public async Task<RecordingInfo> FinishWriting(TimeSpan elapsedTime, RawAudioLimitedDurationBufferStream audioBufferStream = null, IProgress<int> progress = null)
+		public async Task<RecordingInfo> FinishWriting(TimeSpan elapsedTime, List<IAudioBufferStream> audioBufferStreams, IProgress<int> progress = null)
 		{
 			if (!_writing)
 			{
@@ -131,7 +134,7 @@ namespace Velretra.VelretraGIF.Model.Capture
 			await _addFrameTask;
 
 			var tempVideoFilePath = _pathProvider.GetTempFilePath("avi");
-			var tempAudioFilePath = audioBufferStream != null ? _pathProvider.GetTempFilePath("wav") : null;
+			var tempAudioFilePaths = new Dictionary<AudioSource, string>();
 			await Task.Run(() =>
 			{
 				using (var aviWriter = new AviWriter(tempVideoFilePath) { FramesPerSecond = (decimal)fps })
@@ -147,8 +150,10 @@ namespace Velretra.VelretraGIF.Model.Capture
 
 					progress?.Report(50);
 
-					if (audioBufferStream != null)
+					foreach (var audioBufferStream in audioBufferStreams)
 					{
+						var tempAudioFilePath = _pathProvider.GetTempFilePath("wav");
+						tempAudioFilePaths[audioBufferStream.AudioSource] = tempAudioFilePath;
 						using (var ms = new MemoryStream())
 						{
 							while (audioBufferStream.HasNextBuffer)
@@ -185,7 +190,8 @@ namespace Velretra.VelretraGIF.Model.Capture
 				Fps = fps,
 				ElapsedTime = elapsedTime,
 				VideoPath = tempVideoFilePath,
-				AudioPath = tempAudioFilePath
+				SystemAudioPath = tempAudioFilePaths.TryGetValue(AudioSource.System, out var systemAudioPath) ? systemAudioPath : null,
+				MicAudioPath = tempAudioFilePaths.TryGetValue(AudioSource.Mic, out var micAudioPath) ? micAudioPath : null
 			};
 		}
 

@@ -1,0 +1,10 @@
+namespace Velretra.VelretraGIF.Model.Capture
+{
+    public enum SoundLevel
+    {
+        Disabled,
+        Unavailable,
+        Low,
+        High
+    }
+}
