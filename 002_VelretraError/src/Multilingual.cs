@@ -18,7 +18,10 @@ namespace Velretra.Error
             ErrorUploadingVideoTimedOut,
             ErrorRequiredFileNotFound,
             UrlCopiedTitle,
-            UrlCopiedMessage
+            UrlCopiedMessage,
+            ReplayCaptureWithMessage,
+            ReplayUploading,
+            ReplayUploaded
         };
 
         static System.Globalization.CultureInfo CultureInfo;
@@ -33,9 +36,19 @@ namespace Velretra.Error
 
             MultilingualDictionary[CultureInfoEn] = new Dictionary<Key, string>();
             MultilingualDictionary[CultureInfoEn][Key.ErrorRequiredFileNotFound] = "Required files are missing to run Velretra GIF. Reinstall Velretra and launch Velretra GIF from Desktop shortcut.";
+            MultilingualDictionary[CultureInfoEn][Key.ErrorUnsupportedWindowsVersion] = "Velretra GIF needs Windows 7 or later.";
+            MultilingualDictionary[CultureInfoEn][Key.ErrorProxy] = "Could not connect to Velretra. Check your network and proxy settings.";
+            MultilingualDictionary[CultureInfoEn][Key.ReplayCaptureWithMessage] = "Instant Replay is recording. Press {0} to save the last seconds.";
+            MultilingualDictionary[CultureInfoEn][Key.ReplayUploading] = "Uploading the replay...";
+            MultilingualDictionary[CultureInfoEn][Key.ReplayUploaded] = "Replay uploaded. The URL is copied to the clipboard.";
 
             var cultureInfoJp = new System.Globalization.CultureInfo("ja-JP");
             MultilingualDictionary[cultureInfoJp] = new Dictionary<Key, string>();
+            MultilingualDictionary[cultureInfoJp][Key.ErrorUnsupportedWindowsVersion] = "Velretra GIFにはWindows 7以降が必要です。";
+            MultilingualDictionary[cultureInfoJp][Key.ErrorProxy] = "Velretraに接続できませんでした。ネットワークとプロキシの設定を確認してください。";
+            MultilingualDictionary[cultureInfoJp][Key.ReplayCaptureWithMessage] = "インスタントリプレイで録画中です。{0} で直前の数秒を保存します。";
+            MultilingualDictionary[cultureInfoJp][Key.ReplayUploading] = "リプレイをアップロードしています...";
+            MultilingualDictionary[cultureInfoJp][Key.ReplayUploaded] = "リプレイをアップロードしました。URLをクリップボードにコピーしました。";
             MultilingualDictionary[cultureInfoJp][Key.ErrorRequiredFileNotFound] = "Velretra GIFを実行するために必要なファイルが見つかりませんでした。Gyazoを再インストールして、デスクトップのショートカットからGyazo GIFを起動してください";
         }
 

@@ -17,6 +17,11 @@ namespace Velretra.Error.UI
             _userAgent = userAgent;
         }
 
+        public void DisplayError(Exception ex)
+        {
+            DisplayError(ex, null);
+        }
+
         public void DisplayError(Exception ex, string message)
         {
             var errorMessage = BuildErrorMessage(ex, message);

@@ -220,10 +220,10 @@ namespace Velretra.VelretraGIF.UI.AutoRecording
 
 					if (ShouldOpenBrowser(hasDeviceId))
 					{
-						_shellService.OpenUrlInBrowser(imageUrl.UrlForBrowser, true);
+						_shellService.OpenUrlInBrowser(imageUrl.URLForBrowser, true);
 					}
 
-					await _shellService.SetClipboardText(imageUrl.UrlForClipboard);
+					await _shellService.SetClipboardText(imageUrl.URLForClipboard);
 				}
 				catch (TaskCanceledException)
 				{

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Velretra.Error;
 using Velretra.VelretraGIF.Model;
 using Velretra.VelretraGIF.Model.Capture;
 using Velretra.VelretraGIF.UI.AutoRecording.Icon;

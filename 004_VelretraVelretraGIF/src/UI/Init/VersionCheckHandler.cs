@@ -1,3 +1,4 @@
+using Velretra.Error;
 using Velretra.UI.Common;
 using System;
 

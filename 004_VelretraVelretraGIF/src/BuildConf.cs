@@ -1,0 +1,7 @@
+namespace Velretra.VelretraGIF
+{
+    internal static class BuildConf
+    {
+        public static bool IsTeams => false;
+    }
+}
