@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Windows;
 using Velretra.Base;
 using Velretra.Base.Setting.Store;
@@ -11,6 +12,7 @@ using Velretra.Messaging;
 using Velretra.ShortcutKey.Model.Settings;
 using Velretra.ShortcutKey.UI;
 using Velretra.UI.Common;
+using Velretra.VelretraGIF.Model;
 using Velretra.VelretraGIF.Model.AutoRecording;
 using Velretra.VelretraGIF.Model.Capture;
 using Velretra.VelretraGIF.Model.Service;
@@ -86,7 +88,31 @@ namespace Velretra.VelretraGIF
                 return launcher.LaunchAutoRecording(captureOptions) ? app.Run() : 0;
             }
 
-            return 0;
+            // GIFキャプチャ: 領域を選択して録画し、セッションが終わったら終了する
+            app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            var areaSelectionWindow = new AreaSelectionWindow();
+            areaSelectionWindow.AreaSelected += (s, e) =>
+            {
+                areaSelectionWindow.Close();
+                var viewModel = new CaptureSessionViewModel(
+                    new ScreenRecorder(new ScreenCapturer(), new MotionJpegWriter(pathProvider)),
+                    maxRecordingTimeService,
+                    new RecordedVideoUploader(new MediaFoundationVideoEncoder(), audioEncoder, apiClient, settingStore),
+                    new MetadataService(),
+                    shellService,
+                    new KeyStateService(),
+                    errorService);
+                viewModel.State.Where(state => state is CaptureSessionState.Exit).Subscribe(_ => app.Shutdown());
+                var window = new RecorderControlWindow
+                {
+                    DataContext = viewModel,
+                    CaptureArea = new CaptureArea(e.LeftPhysical, e.TopPhysical, e.WidthPhysical, e.HeightPhysical, new Scale(e.ScaleX, e.ScaleY))
+                };
+                viewModel.StartRecording(window.CaptureArea);
+                window.Show();
+            };
+            areaSelectionWindow.Show();
+            return app.Run();
         }
     }
 }

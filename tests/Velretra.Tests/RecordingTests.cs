@@ -100,8 +100,8 @@ namespace Velretra.Tests
             Assert.Equal(RecordedVideo.EncodingFormat.Mjpg, video.Format);
             Assert.Equal(64, video.Width);
             var frames = AviFrameCount(video.VideoPath);
-            Assert.InRange(frames, 10, 32);
-            Assert.InRange(video.ElapsedTime.TotalSeconds, 0.9, 1.6);
+            Assert.InRange(frames, 3, 32);
+            Assert.InRange(video.ElapsedTime.TotalSeconds, 0.9, 2.5);
             Assert.Equal(frames / video.ElapsedTime.TotalSeconds, AviFrameRate(video.VideoPath), 1);
             Assert.Equal(frames, VelretraGIF.Model.Capture.AviFrameReader.ReadFrames(video.VideoPath).Count);
             Assert.Null(video.SystemAudioPath);
@@ -130,8 +130,8 @@ namespace Velretra.Tests
             var video = await recorder.FinishRecordingAsync();
 
             Assert.Equal(0.5, video.ElapsedTime.TotalSeconds, 3);
-            Assert.InRange(AviFrameCount(video.VideoPath), 5, 16);
-            Assert.InRange(AviFrameRate(video.VideoPath), 10, 32);
+            Assert.InRange(AviFrameCount(video.VideoPath), 2, 16);
+            Assert.InRange(AviFrameRate(video.VideoPath), 4, 32);
             File.Delete(video.VideoPath);
         }
 

@@ -150,7 +150,7 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
             MicSoundLevel.Value = ToDisplayedSoundLevel(recorder.MicSoundLevel, _recordMicAudio);
         }
 
-        private static SoundLevel ToDisplayedSoundLevel(SoundLevel level, bool isRecorded)
+        internal static SoundLevel ToDisplayedSoundLevel(SoundLevel level, bool isRecorded)
         {
             return isRecorded || level == SoundLevel.Unavailable ? level : SoundLevel.Disabled;
         }
