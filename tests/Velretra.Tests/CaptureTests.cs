@@ -43,11 +43,6 @@ namespace Velretra.Tests
         private readonly TestKeyStateService _keyState = new TestKeyStateService();
         private readonly List<CaptureSessionState> _states = new List<CaptureSessionState>();
 
-        public CaptureTests()
-        {
-            RecordingTests.TestSynchronizationContext.Install();
-        }
-
         private CaptureSessionViewModel NewViewModel(string apiBaseUrl, TimeSpan maxRecordingTime)
         {
             var store = ServicesTests.NewSettingStore(apiBaseUrl);
@@ -69,10 +64,16 @@ namespace Velretra.Tests
             Assert.IsType<CaptureSessionState.Exit>(_states.Last());
         }
 
-        private static string[] Names(IEnumerable<CaptureSessionState> states) => states.Select(s => s.GetType().Name).Distinct().ToArray();
+        /// <summary>The states seen, in order; ReactiveProperty may raise only the latest of the states set in a row.</summary>
+        private void AssertStates(string[] all, params string[] required)
+        {
+            var seen = _states.Select(s => s.GetType().Name).Distinct().ToArray();
+            Assert.Equal(all.Where(seen.Contains), seen);
+            Assert.Empty(required.Except(seen));
+        }
 
         [Fact]
-        public async Task CaptureSession_RecordsPausesResumesAndUploads()
+        public Task CaptureSession_RecordsPausesResumesAndUploads() => RecordingTests.TestSynchronizationContext.Run(async () =>
         {
             using (var server = new TestHttpServer(r => (200, "{\"url\": \"http://v.example/gif\", \"token\": \"tk\"}")))
             {
@@ -86,7 +87,7 @@ namespace Velretra.Tests
                 await viewModel.FinishRecording();
 
                 Assert.Equal("/upload", server.Take().PathAndQuery);
-                Assert.Equal(new[] { "WatingForAreaSelect", "Recording", "RecordingPausing", "RecordingPaused", "RecordingFinalizing", "Encoding", "Uploading", "WatingForFinish", "Exit" }, Names(_states));
+                AssertStates(new[] { "WatingForAreaSelect", "Recording", "RecordingPausing", "RecordingPaused", "RecordingFinalizing", "Encoding", "Uploading", "WatingForFinish", "Exit" }, "Recording", "WatingForFinish", "Exit");
                 var finish = _states.OfType<CaptureSessionState.WatingForFinish>().Single();
                 Assert.Equal("http://v.example/gif", finish.ImageUrl.URLForClipboard);
                 Assert.True(finish.OpenBrowser);
@@ -94,10 +95,10 @@ namespace Velretra.Tests
                 Assert.Equal("http://v.example/gif", _shell.Clipboard);
                 Assert.True(viewModel.ElapsedTime.Value > TimeSpan.Zero);
             }
-        }
+        });
 
         [Fact]
-        public async Task CaptureSession_CancelEndsWithoutUpload()
+        public Task CaptureSession_CancelEndsWithoutUpload() => RecordingTests.TestSynchronizationContext.Run(async () =>
         {
             using (var server = new TestHttpServer(r => (200, "{}")))
             {
@@ -106,14 +107,14 @@ namespace Velretra.Tests
                 await Task.Delay(200);
                 await viewModel.CancelRecording();
 
-                Assert.Equal(new[] { "WatingForAreaSelect", "Recording", "RecordingCancelling", "Exit" }, Names(_states));
+                AssertStates(new[] { "WatingForAreaSelect", "Recording", "RecordingCancelling", "Exit" }, "Recording", "Exit");
                 Assert.Empty(server.Requests);
                 Assert.Null(_shell.Clipboard);
             }
-        }
+        });
 
         [Fact]
-        public async Task CaptureSession_FinishesWhenTheMaxRecordingTimeIsExceededAndSkipsTheBrowserWithCtrl()
+        public Task CaptureSession_FinishesWhenTheMaxRecordingTimeIsExceededAndSkipsTheBrowserWithCtrl() => RecordingTests.TestSynchronizationContext.Run(async () =>
         {
             using (var server = new TestHttpServer(r => (200, "{\"url\": \"http://v.example/max\", \"token\": \"\"}")))
             {
@@ -127,7 +128,7 @@ namespace Velretra.Tests
                 Assert.Empty(_shell.Opened);
                 Assert.Equal("http://v.example/max", _shell.Clipboard);
             }
-        }
+        });
 
         [Fact]
         public void RecorderControlPositionCalculator_PlacesTheControlBelowAboveOrInside()

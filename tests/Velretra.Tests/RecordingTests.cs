@@ -62,21 +62,52 @@ namespace Velretra.Tests
             public UploadMetadata GetForegroundWindowMetadata() => new UploadMetadata { Title = "Untitled - Notepad", App = "notepad" };
         }
 
-        /// <summary>Like a UI thread's context, it stays current in the callbacks posted to it (ScreenRecorder posts its elapsed time there).</summary>
+        /// <summary>Like a UI thread's context: one thread runs what is posted, in order (ScreenRecorder posts its elapsed time there).</summary>
         internal class TestSynchronizationContext : SynchronizationContext
         {
-            public static void Install() => SetSynchronizationContext(new TestSynchronizationContext());
+            private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object)> _queue = new System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object)>();
 
-            public override void Post(SendOrPostCallback d, object state) => ThreadPool.QueueUserWorkItem(_ =>
+            /// <summary>Runs the test's body on a new context, as the program runs on its UI thread.</summary>
+            public static Task Run(Func<Task> body)
             {
-                SetSynchronizationContext(this);
-                d(state);
-            });
-        }
+                var done = new TaskCompletionSource<bool>();
+                new TestSynchronizationContext().Post(async _ =>
+                {
+                    try
+                    {
+                        await body();
+                        done.SetResult(true);
+                    }
+                    catch (Exception e)
+                    {
+                        done.SetException(e);
+                    }
+                }, null);
+                return done.Task;
+            }
 
-        public RecordingTests()
-        {
-            TestSynchronizationContext.Install();
+            private TestSynchronizationContext()
+            {
+                new Thread(() =>
+                {
+                    SetSynchronizationContext(this);
+                    foreach (var (callback, state) in _queue.GetConsumingEnumerable())
+                    {
+                        try
+                        {
+                            callback(state);
+                        }
+                        catch (Exception e)
+                        {
+                            Console.WriteLine(e);
+                        }
+                    }
+                }) { IsBackground = true }.Start();
+            }
+
+            public override void Post(SendOrPostCallback d, object state) => _queue.Add((d, state));
+
+            public override SynchronizationContext CreateCopy() => this;
         }
 
         internal static readonly CaptureArea Area = new CaptureArea(0, 0, 64, 48, new Scale(1, 1));
@@ -86,7 +117,7 @@ namespace Velretra.Tests
         private static double AviFrameRate(string path) => BitConverter.ToInt32(File.ReadAllBytes(path), 132) / 1000.0;
 
         [Fact]
-        public async Task ScreenRecorder_RecordsPausesResumesAndFinishesIntoAnAvi()
+        public Task ScreenRecorder_RecordsPausesResumesAndFinishesIntoAnAvi() => TestSynchronizationContext.Run(async () =>
         {
             var recorder = new ScreenRecorder(new TestScreenCapturer(), new MotionJpegWriter(new PathProvider()));
             recorder.StartRecording(Area, TimeSpan.FromMinutes(1), new Dictionary<AudioSource, bool>());
@@ -102,14 +133,14 @@ namespace Velretra.Tests
             var frames = AviFrameCount(video.VideoPath);
             Assert.InRange(frames, 3, 32);
             Assert.InRange(video.ElapsedTime.TotalSeconds, 0.9, 2.5);
-            Assert.Equal(frames / video.ElapsedTime.TotalSeconds, AviFrameRate(video.VideoPath), 1);
+            Assert.Equal(frames / video.ElapsedTime.TotalSeconds, AviFrameRate(video.VideoPath), 0.01);
             Assert.Equal(frames, VelretraGIF.Model.Capture.AviFrameReader.ReadFrames(video.VideoPath).Count);
             Assert.Null(video.SystemAudioPath);
             File.Delete(video.VideoPath);
-        }
+        });
 
         [Fact]
-        public async Task ScreenRecorder_CancelLeavesNoFile()
+        public Task ScreenRecorder_CancelLeavesNoFile() => TestSynchronizationContext.Run(async () =>
         {
             var pathProvider = new RecordingPathProvider();
             var recorder = new ScreenRecorder(new TestScreenCapturer(), new MotionJpegWriter(pathProvider));
@@ -119,10 +150,10 @@ namespace Velretra.Tests
 
             Assert.False(recorder.IsRecording);
             Assert.Empty(pathProvider.Paths.Where(File.Exists));
-        }
+        });
 
         [Fact]
-        public async Task ScreenRecorder_WithALengthToKeepKeepsOnlyTheLastSeconds()
+        public Task ScreenRecorder_WithALengthToKeepKeepsOnlyTheLastSeconds() => TestSynchronizationContext.Run(async () =>
         {
             var recorder = new ScreenRecorder(new TestScreenCapturer(), new MotionJpegWriter(new PathProvider()), TimeSpan.FromSeconds(0.5));
             recorder.StartRecording(Area, TimeSpan.MaxValue, new Dictionary<AudioSource, bool>());
@@ -133,7 +164,7 @@ namespace Velretra.Tests
             Assert.InRange(AviFrameCount(video.VideoPath), 2, 16);
             Assert.InRange(AviFrameRate(video.VideoPath), 4, 32);
             File.Delete(video.VideoPath);
-        }
+        });
 
         [Fact]
         public async Task MotionJpegWriter_WritesSixChannelFloatAudioAsStereoWav()
@@ -170,7 +201,7 @@ namespace Velretra.Tests
         }
 
         [Fact]
-        public async Task AutoRecordingSession_RecordsOnceAndUploadsTheLastSeconds()
+        public Task AutoRecordingSession_RecordsOnceAndUploadsTheLastSeconds() => TestSynchronizationContext.Run(async () =>
         {
             using (var server = new TestHttpServer(r => (200, "{\"url\": \"http://v.example/r1\", \"token\": \"tk\"}")))
             {
@@ -192,10 +223,10 @@ namespace Velretra.Tests
                 Assert.Contains("dev-9", upload.BodyText);
                 Assert.Equal(AutoRecordingSession.RecordingStatus.Recording, session.Status.Value);
             }
-        }
+        });
 
         [Fact]
-        public async Task AutoRecordingSession_CancelWhileUploadingThrowsTaskCanceledException()
+        public Task AutoRecordingSession_CancelWhileUploadingThrowsTaskCanceledException() => TestSynchronizationContext.Run(async () =>
         {
             AutoRecordingSession session = null;
             using (var server = new TestHttpServer(r =>
@@ -214,7 +245,7 @@ namespace Velretra.Tests
                 await Assert.ThrowsAsync<TaskCanceledException>(() => recording);
                 Assert.Equal(AutoRecordingSession.RecordingStatus.Recording, session.Status.Value);
             }
-        }
+        });
 
         internal static AutoRecordingSession NewSession(Base.Setting.Store.ISettingStore store)
         {

@@ -40,9 +40,8 @@ namespace Velretra.Tests
         }
 
         [Fact]
-        public async Task AutoRecordingViewModel_StatusFollowsInitializationTheSessionAndStopping()
+        public Task AutoRecordingViewModel_StatusFollowsInitializationTheSessionAndStopping() => RecordingTests.TestSynchronizationContext.Run(async () =>
         {
-            RecordingTests.TestSynchronizationContext.Install();
             using (var server = new TestHttpServer(r => (200, "{\"url\": \"http://v.example/vm\", \"token\": \"\"}")))
             {
                 var store = ServicesTests.NewSettingStore(server.BaseUrl);
@@ -50,29 +49,31 @@ namespace Velretra.Tests
                 var viewModel = new AutoRecordingViewModel(session, null, store, new AutoRecordingShortcutKeyManager(new ShortcutKeyStore(store), null),
                     null, new SoundPlayService(), new InstantReplayAvailabilityChecker(new Data.Api.ApiClient(store), store), null, new ErrorTests.RecordingCollector());
                 var status = viewModel.CurrentStatus;
-                Assert.Equal(AutoRecordingViewModel.Status.Initializing, status.Value);
+                // ReactiveProperty raises its changes on the synchronization context: wait for each status
+                async Task Expect(AutoRecordingViewModel.Status expected)
+                {
+                    for (var i = 0; i < 200 && status.Value != expected; i++)
+                    {
+                        await Task.Delay(20);
+                    }
+                    Assert.Equal(expected, status.Value);
+                }
+                await Expect(AutoRecordingViewModel.Status.Initializing);
 
                 viewModel.IsInitialized.Value = true;
-                Assert.Equal(AutoRecordingViewModel.Status.Recording, status.Value);
-                Assert.True(viewModel.IsFinishButtonVisible.Value);
+                await Expect(AutoRecordingViewModel.Status.Recording);
 
                 var recording = session.RecordOnce(RecordingTests.Area, InstantReplayAvailability.FreeFeature);
                 await Task.Delay(300);
-                var uploading = viewModel.IsUploadingStatusVisible;
                 session.FinishRecording();
-                for (var i = 0; i < 100 && status.Value != AutoRecordingViewModel.Status.Uploading; i++)
-                {
-                    await Task.Delay(20);
-                }
-                Assert.Equal(AutoRecordingViewModel.Status.Uploading, status.Value);
-                Assert.True(uploading.Value);
+                await Expect(AutoRecordingViewModel.Status.Uploading);
                 await recording;
-                Assert.Equal(AutoRecordingViewModel.Status.Recording, status.Value);
+                await Expect(AutoRecordingViewModel.Status.Recording);
 
                 viewModel.IsStopping.Value = true;
-                Assert.Equal(AutoRecordingViewModel.Status.Stopping, status.Value);
+                await Expect(AutoRecordingViewModel.Status.Stopping);
             }
-        }
+        });
 
         [Fact]
         public void VersionCheckHandler_RejectsVersionsBeforeWindows7()

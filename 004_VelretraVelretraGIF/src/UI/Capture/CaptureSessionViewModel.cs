@@ -102,15 +102,16 @@ namespace Velretra.VelretraGIF.UI.Capture
                 var video = await _screenRecorder.FinishRecordingAsync();
                 State.Value = new CaptureSessionState.Encoding();
                 var progress = new EncodeAndUploadProgress(p => Progress.Value = p);
-                var uploadProgress = new Progress<int>(p =>
+                // エンコードが終わったらアップロード中
+                var encodeProgress = new Progress<int>(p =>
                 {
-                    if (State.Value is CaptureSessionState.Encoding)
+                    progress.EncodeProgress.Report(p);
+                    if (p == 100 && State.Value is CaptureSessionState.Encoding)
                     {
                         State.Value = new CaptureSessionState.Uploading();
                     }
-                    progress.UploadProgress.Report(p);
                 });
-                var imageUrl = await _uploader.EncodeAndUpload(video, metadata, progress.EncodeProgress, uploadProgress, CancellationToken.None);
+                var imageUrl = await _uploader.EncodeAndUpload(video, metadata, encodeProgress, progress.UploadProgress, CancellationToken.None);
 
                 State.Value = new CaptureSessionState.WatingForFinish { ImageUrl = imageUrl, OpenBrowser = openBrowser };
                 if (openBrowser)
