@@ -17,7 +17,7 @@ namespace Velretra.VelretraGIF.UI.Capture
     /// <summary>
     /// GIFキャプチャ: 選択された領域を録画し、終了したらエンコードしてアップロードする
     /// </summary>
-    public sealed class CaptureSessionViewModel : IDisposable
+    public sealed class CaptureSessionViewModel
     {
         private const int KeyCodeControl = 17;
 
@@ -191,12 +191,6 @@ namespace Velretra.VelretraGIF.UI.Capture
         private async void ScreenRecorder_MaxRecordingTimeExceeded(object sender, EventArgs e)
         {
             await FinishRecording();
-        }
-
-        public void Dispose()
-        {
-            _screenRecorder.PropertyChanged -= ScreenRecorder_PropertyChanged;
-            _screenRecorder.MaxRecordingTimeExceeded -= ScreenRecorder_MaxRecordingTimeExceeded;
         }
     }
 }

@@ -24,8 +24,6 @@ namespace Velretra.Base.Setting.Store
             _filePath = filePath;
         }
 
-        public string FilePath => _filePath;
-
         public string LoadSentryDeviceId(string defaultValue) => Load("SentryDeviceId", defaultValue);
         public void StoreSentryDeviceId(string deviceId) => Store("SentryDeviceId", deviceId);
         public string LoadVelretraId(string defaultValue = null) => Load("VelretraId", defaultValue);
