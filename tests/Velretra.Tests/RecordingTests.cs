@@ -16,6 +16,9 @@ using Velretra.VelretraGIF.Model.Capture;
 using Velretra.VelretraGIF.Model.Service;
 using Xunit;
 
+// The recorders wait on the thread pool for each frame: tests run one at a time, as the program records one thing at a time
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Velretra.Tests
 {
     public class RecordingTests
