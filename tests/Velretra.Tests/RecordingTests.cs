@@ -156,6 +156,48 @@ namespace Velretra.Tests
         });
 
         [Fact]
+        public Task ScreenRecorder_ACaptureFaultReachesFinish() => TestSynchronizationContext.Run(async () =>
+        {
+            var recorder = new ScreenRecorder(new FailingScreenCapturer(), new MotionJpegWriter(new PathProvider()));
+            recorder.StartRecording(Area, TimeSpan.FromMinutes(1), new Dictionary<AudioSource, bool>());
+            await Task.Delay(300);
+
+            var e = await Assert.ThrowsAsync<AggregateException>(() => recorder.FinishRecordingAsync());
+            Assert.Equal("The screen is locked", e.InnerException.Message);
+        });
+
+        internal class FailingScreenCapturer : IScreenCapturer
+        {
+            public Task CaptureScreenAsync(CaptureArea area, Bitmap destBitmap, bool drawCursor, bool drawWatermark) => Task.Run(() => throw new InvalidOperationException("The screen is locked"));
+        }
+
+        [Fact]
+        public async Task MotionJpegWriter_AFrameOfAnotherSizeFailsAloneAndTheNextRecordingTakesItsOwnSize()
+        {
+            var writer = new MotionJpegWriter(new PathProvider());
+            writer.StartWriting(new SimpleBufferStream<TimeBuffer>());
+            using (var frame = new Bitmap(16, 16))
+            using (var other = new Bitmap(20, 20))
+            {
+                await writer.AddFrameAsync(frame);
+                await Assert.ThrowsAsync<ArgumentException>(() => writer.AddFrameAsync(other));
+                await writer.AddFrameAsync(frame);
+            }
+            var first = await writer.FinishWriting(TimeSpan.FromSeconds(1), new List<IAudioBufferStream>());
+            Assert.Equal(2, AviFrameCount(first.VideoPath));
+
+            writer.StartWriting(new SimpleBufferStream<TimeBuffer>());
+            using (var frame = new Bitmap(40, 30))
+            {
+                await writer.AddFrameAsync(frame);
+            }
+            var second = await writer.FinishWriting(TimeSpan.FromSeconds(1), new List<IAudioBufferStream>());
+            Assert.Equal(40, BitConverter.ToInt32(File.ReadAllBytes(second.VideoPath), 64));
+            File.Delete(first.VideoPath);
+            File.Delete(second.VideoPath);
+        }
+
+        [Fact]
         public Task ScreenRecorder_WithALengthToKeepKeepsOnlyTheLastSeconds() => TestSynchronizationContext.Run(async () =>
         {
             var recorder = new ScreenRecorder(new TestScreenCapturer(), new MotionJpegWriter(new PathProvider()), TimeSpan.FromSeconds(0.5));

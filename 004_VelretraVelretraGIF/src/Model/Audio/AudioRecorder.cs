@@ -46,6 +46,7 @@ namespace Velretra.VelretraGIF.Model.Audio
 
         public void Dispose()
         {
+            _waveOutEvent?.Dispose();
             _wasapiLoopbackCapture?.Dispose();
         }
 
@@ -74,6 +75,7 @@ namespace Velretra.VelretraGIF.Model.Audio
             catch (Exception e)
             {
                 Console.WriteLine($"Initializing waveOutEvent failed : {e}");
+                waveOutEvent.Dispose();
 
                 UpdateRecordingState(RecordingState.Unavailable);
 

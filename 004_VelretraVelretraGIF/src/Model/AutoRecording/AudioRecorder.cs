@@ -27,6 +27,7 @@ namespace Velretra.VelretraGIF.Model.AutoRecording
 
 		public void Dispose()
 		{
+			_waveOutEvent?.Dispose();
 			_wasapiLoopbackCapture?.Dispose();
 		}
 

@@ -69,7 +69,9 @@ namespace Velretra.VelretraGIF.Model.Capture
                         {
                             throw new TaskCanceledException();
                         }
-                        writer.WriteSample(streamIndex, CreateSample(frames[i], width, height, i * frameDuration, frameDuration));
+                        var sample = CreateSample(frames[i], width, height, i * frameDuration, frameDuration);
+                        writer.WriteSample(streamIndex, sample);
+                        Marshal.ReleaseComObject(sample);
                         progress?.Report((i + 1) * 100 / frames.Count);
                     }
                     writer.DoFinalize();
@@ -115,6 +117,7 @@ namespace Velretra.VelretraGIF.Model.Capture
 
                 var sample = MediaFoundationApi.CreateSample();
                 sample.AddBuffer(buffer);
+                Marshal.ReleaseComObject(buffer);
                 sample.SetSampleTime(time);
                 sample.SetSampleDuration(duration);
                 return sample;

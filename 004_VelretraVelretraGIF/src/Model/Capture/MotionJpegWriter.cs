@@ -115,9 +115,19 @@ namespace Velretra.VelretraGIF.Model.Capture
 					_bufferStream.AddBuffer(timeBuffer);
 				}
 			});
-			await _addFrameTask;
-
-			_addingFrame = false;
+			try
+			{
+				await _addFrameTask;
+			}
+			catch (Exception)
+			{
+				_addFrameTask = Task.FromResult(false);
+				throw;
+			}
+			finally
+			{
+				_addingFrame = false;
+			}
 		}
 
 		public async Task<RecordingInfo> FinishWriting(TimeSpan elapsedTime, List<IAudioBufferStream> audioBufferStreams, IProgress<int> progress = null)
@@ -213,6 +223,8 @@ namespace Velretra.VelretraGIF.Model.Capture
 		private void ResetStates()
 		{
 			_bufferStream = null;
+			_videoWidth = 0;
+			_videoHeight = 0;
 		}
 	}
 }

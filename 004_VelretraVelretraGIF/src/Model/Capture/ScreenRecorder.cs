@@ -382,10 +382,9 @@ namespace Velretra.VelretraGIF.Model.Capture
                 await loopTask;
                 tcs.SetResult(true);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                tcs.SetResult(false);
-                throw;
+                tcs.SetException(e);
             }
         }
 

@@ -79,9 +79,9 @@ namespace Velretra.VelretraGIF.UI.Capture
                                             {
                                                 var dc1 = g3.GetHdc();
                                                 // SRCCOPY
-                                                NativeMethods.BitBlt(dc1, 0, 0, 32, 32, dc3, 0, 32, 0x00CC0020);
+                                                NativeMethods.BitBlt(dc1, 0, 0, bmp.Width, bmp.Width, dc3, 0, bmp.Width, 0x00CC0020);
                                                 // SRCINVERT
-                                                NativeMethods.BitBlt(dc1, 0, 0, 32, 32, dc3, 0, 0, 0x00660046);
+                                                NativeMethods.BitBlt(dc1, 0, 0, bmp.Width, bmp.Width, dc3, 0, 0, 0x00660046);
                                                 g3.ReleaseHdc(dc1);
                                             }
                                             NativeMethods.DeleteDC(NativeMethods.SelectObject(dc3, ret));
@@ -93,7 +93,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                                             bmp1.MakeTransparent(System.Drawing.Color.White);
 
                                             //上半分のビットマップを背景に描画
-                                            g.DrawImage(bmp1, new Point(ci.ptScreenPos.x - screenX, ci.ptScreenPos.y - screenY));
+                                            g.DrawImage(bmp1, new Point(ci.ptScreenPos.x - screenX - ii.xHotspot, ci.ptScreenPos.y - screenY - ii.yHotspot));
                                         }
                                     }
                                 }
@@ -103,7 +103,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                                     //Graphicsのオブジェクトに変換
                                     var dc = g.GetHdc();
                                     //GraphicsにCursor情報の描画を行う
-                                    NativeMethods.DrawIcon(dc, ci.ptScreenPos.x - screenX, ci.ptScreenPos.y - screenY, ci.hCursor);
+                                    NativeMethods.DrawIcon(dc, ci.ptScreenPos.x - screenX - ii.xHotspot, ci.ptScreenPos.y - screenY - ii.yHotspot, ci.hCursor);
                                     g.ReleaseHdc(dc);
                                 }
                             }
@@ -138,6 +138,7 @@ namespace Velretra.VelretraGIF.UI.Capture
             var watermarkY = areaHeight - watermarkHeight - margin;
             var watermarkOrigRect = new Rectangle(0, 0, watermarkImage.Width, watermarkImage.Height);
             g.DrawImage(watermarkImage, new Rectangle(watermarkX, watermarkY, watermarkWidth, watermarkHeight), watermarkOrigRect, GraphicsUnit.Pixel);
+            watermarkImage.Dispose();
 
             return g;
         }

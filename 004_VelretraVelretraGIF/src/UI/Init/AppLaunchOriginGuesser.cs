@@ -33,7 +33,7 @@ namespace Velretra.VelretraGIF.UI.Init
 			var origin = AppLaunchOrigin.Unkown;
 			if (taskbarRect.HasValue)
 			{
-				origin = taskbarRect.Value.Contains(mousePosition) ? AppLaunchOrigin.TaskTray : AppLaunchOrigin.Unkown;
+				origin = taskbarRect.Value.Contains(mousePosition) ? AppLaunchOrigin.Taskbar : AppLaunchOrigin.Unkown;
 			}
 
 			return origin;

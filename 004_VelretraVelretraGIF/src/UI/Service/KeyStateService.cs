@@ -11,9 +11,9 @@ namespace Velretra.VelretraGIF.UI.Service
 		}
 
 		public virtual bool IsKeyPressed(int keyCode)
-			=> (NativeMethods.GetAsyncKeyState(keyCode) & 0x01) != 0;
+			=> (NativeMethods.GetAsyncKeyState(keyCode) & 0x8000) != 0;
 
 		private bool GetOpenBrowser()
-			=> (NativeMethods.GetAsyncKeyState(17) & 0x01) == 0;
+			=> (NativeMethods.GetAsyncKeyState(17) & 0x8000) == 0;
 	}
 }
