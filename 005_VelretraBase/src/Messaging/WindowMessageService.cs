@@ -30,9 +30,9 @@ namespace Velretra.Messaging
         {
             while (!_isDisposed)
             {
+                var connectedPipe = _pipe;
                 try
                 {
-                    var connectedPipe = _pipe;
                     await connectedPipe.WaitForConnectionAsync();
                     // 次の接続を待つパイプを先に作る（最後のパイプを閉じると待っている接続が切れるため）
                     _pipe = CreatePipe();
@@ -48,11 +48,17 @@ namespace Velretra.Messaging
                 }
                 catch (Exception e) when (e is ObjectDisposedException || e is IOException)
                 {
-                    if (!_isDisposed)
+                    if (_isDisposed)
                     {
-                        Console.WriteLine($"WindowMessageService receive failed : {e}");
+                        return;
                     }
-                    return;
+                    Console.WriteLine($"WindowMessageService receive failed : {e}");
+                    // 接続を待っていたパイプが壊れたら作り直す
+                    if (_pipe == connectedPipe)
+                    {
+                        connectedPipe.Dispose();
+                        _pipe = CreatePipe();
+                    }
                 }
             }
         }

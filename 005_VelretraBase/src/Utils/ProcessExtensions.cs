@@ -15,7 +15,8 @@ namespace Velretra.Base.Utils
             {
                 tcs.TrySetResult(true);
             }
-            cancellationToken.Register(() => tcs.TrySetCanceled());
+            var registration = cancellationToken.Register(() => tcs.TrySetCanceled());
+            tcs.Task.ContinueWith(_ => registration.Dispose());
             return tcs.Task;
         }
     }
