@@ -43,6 +43,8 @@ namespace Velretra.Error
                 return;
             }
 
+            _errorCollectService.SendExceptionAsync(ex);
+
             _currentException = ex;
             _currentMessage = message;
             OnNewError?.Invoke(this, new NewErrorEventArgs(ex, message));

@@ -58,7 +58,7 @@ namespace Velretra.Error.UI
         private string BuildExceptionErrorMessage(Exception ex, string message)
         {
             return (String.IsNullOrEmpty(message) ? "" : message + "\r\n\r\n")
-                + "Error: " + ex.Message + (ex.InnerException != null ? "\r\nInnerError: " + ex.InnerException.Message : "") + "\r\nVersion: " + _userAgent + (message != "" ? "" : "\r\n\r\n" + ex.ToString());
+                + "Error: " + ex.Message + (ex.InnerException != null ? "\r\nInnerError: " + ex.InnerException.Message : "") + "\r\nVersion: " + _userAgent + (!String.IsNullOrEmpty(message) ? "" : "\r\n\r\n" + ex.ToString());
         }
 
         private string BuildAggregateExceptionErrorMessage(AggregateException aex, string message)
