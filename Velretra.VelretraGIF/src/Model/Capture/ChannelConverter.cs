@@ -33,28 +33,28 @@ namespace Velretra.VelretraGIF.Model.Capture
                 List<IWaveProvider> inputs = CreateChannelWaveProviders(sourceStream, sourceFormat);
                 /// left audio in output 1
                 output1.AddInputWithVolume(inputs[0], 1.00f);
-                output1.AddInputWithVolume(inputs[2], 0.707f);
-                output1.AddInputWithVolume(inputs[4], 0.707f);
-                output1.AddInputWithVolume(inputs[6], 0.707f);
+                output1.AddInputWithVolume(inputs[2], Minus3Db);
+                output1.AddInputWithVolume(inputs[4], Minus3Db);
+                output1.AddInputWithVolume(inputs[6], Minus3Db);
                 inputs = CreateChannelWaveProviders(sourceStream, sourceFormat);
                 /// right audio in output 2
                 output2.AddInputWithVolume(inputs[1], 1.00f);
-                output2.AddInputWithVolume(inputs[2], 0.707f);
-                output2.AddInputWithVolume(inputs[5], 0.707f);
-                output2.AddInputWithVolume(inputs[7], 0.707f);
+                output2.AddInputWithVolume(inputs[2], Minus3Db);
+                output2.AddInputWithVolume(inputs[5], Minus3Db);
+                output2.AddInputWithVolume(inputs[7], Minus3Db);
             }
             else if (sourceFormat.Channels == 6)
             {
                 List<IWaveProvider> inputs = CreateChannelWaveProviders(sourceStream, sourceFormat);
                 // left audio
                 output1.AddInputWithVolume(inputs[0], 1.0f);
-                output1.AddInputWithVolume(inputs[2], 0.707f);
-                output1.AddInputWithVolume(inputs[4], 0.707f);
+                output1.AddInputWithVolume(inputs[2], Minus3Db);
+                output1.AddInputWithVolume(inputs[4], Minus3Db);
                 inputs = CreateChannelWaveProviders(sourceStream, sourceFormat);
                 //right audio
                 output2.AddInputWithVolume(inputs[1], 1.0f);
-                output2.AddInputWithVolume(inputs[2], 0.707f);
-                output2.AddInputWithVolume(inputs[5], 0.707f);
+                output2.AddInputWithVolume(inputs[2], Minus3Db);
+                output2.AddInputWithVolume(inputs[5], Minus3Db);
             }
             else
             {
