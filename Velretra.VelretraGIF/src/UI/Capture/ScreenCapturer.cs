@@ -52,7 +52,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                     {
                         NativeMethods.Iconinfo ii;
                         //アイコンのハンドルからアイコン情報を取得
-                        if (NativeMethods.GetIconInfo((System.IntPtr)hicon, out ii))
+                        if (NativeMethods.GetIconInfo(hicon, out ii))
                         {
                             using (Bitmap bmp = Image.FromHbitmap(ii.hbmMask))
                             {
@@ -112,7 +112,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                             NativeMethods.DeleteObject(ii.hbmMask);
                         }
                         //アイコンの更理
-                        NativeMethods.DestroyIcon((System.IntPtr)hicon);
+                        NativeMethods.DestroyIcon(hicon);
                     }
                 }
             }

@@ -26,9 +26,6 @@ namespace Velretra.VelretraGIF.UI.Init
 
 			var mousePosition = new Point(Cursor.Position.X, Cursor.Position.Y);
 
-			var fullScreenSize = Screen.PrimaryScreen.Bounds;
-			var desktopSize = Screen.PrimaryScreen.WorkingArea;
-
 			var taskbarRect = this.FindTaskbarRectangle();
 			var origin = AppLaunchOrigin.Unkown;
 			if (taskbarRect.HasValue)
@@ -41,20 +38,17 @@ namespace Velretra.VelretraGIF.UI.Init
 
 		private bool IsLaunchedByShortcutKey()
 		{
-			bool result = Environment.GetCommandLineArgs().Contains("/lsk");
-			return result;
+			return Environment.GetCommandLineArgs().Contains("/lsk");
 		}
 
 		private bool IsLaunchedFromTaskTray()
 		{
-			bool result = Environment.GetCommandLineArgs().Contains("/ltt");
-			return result;
+			return Environment.GetCommandLineArgs().Contains("/ltt");
 		}
 
 		private bool IsLaunchedFromReplayNotification()
 		{
-			bool result = Environment.GetCommandLineArgs().Contains("/lrn");
-			return result;
+			return Environment.GetCommandLineArgs().Contains("/lrn");
 		}
 
 		private Rectangle? FindTaskbarRectangle()
