@@ -41,7 +41,7 @@ namespace Velretra.Error.UI
             }
             else if (ex is RequiredFileNotFoundException)
             {
-                errorMessage = BuildNecessaryFileNotFoundExceptionErrorMessage((RequiredFileNotFoundException)ex, message);
+                errorMessage = BuildRequiredFileNotFoundExceptionErrorMessage((RequiredFileNotFoundException)ex, message);
             }
             else if (ex is AggregateException)
             {
@@ -114,7 +114,7 @@ namespace Velretra.Error.UI
             return builder.ToString();
         }
 
-        private string BuildNecessaryFileNotFoundExceptionErrorMessage(RequiredFileNotFoundException ex, string message)
+        private string BuildRequiredFileNotFoundExceptionErrorMessage(RequiredFileNotFoundException ex, string message)
         {
             return (String.IsNullOrEmpty(message) ? "" : message + "\r\n\r\n")
                 + String.Format("File not found : {0}\r\n", System.IO.Path.GetFileName(ex.FilePath))

@@ -20,7 +20,7 @@ namespace Velretra.VelretraGIF.Model.Audio
         private volatile WaveOutEvent _waveOutEvent;
         private volatile WasapiLoopbackCapture _wasapiLoopbackCapture;
 
-        private volatile bool _isRecordingStated;
+        private volatile bool _isRecordingStarted;
 
         private volatile TaskCompletionSource<bool> _recordingStoppedSource;
 
@@ -112,7 +112,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                 {
                     _wasapiLoopbackCapture.StartRecording();
 
-                    _isRecordingStated = true;
+                    _isRecordingStarted = true;
                 }
                 catch (Exception e)
                 {
@@ -124,7 +124,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                     _wasapiLoopbackCapture?.Dispose();
                     _wasapiLoopbackCapture = null;
 
-                    _isRecordingStated = false;
+                    _isRecordingStarted = false;
 
                     UpdateRecordingState(RecordingState.Unavailable);
 
@@ -160,7 +160,7 @@ namespace Velretra.VelretraGIF.Model.Audio
 
             if (_recordingState == RecordingState.Recording || _recordingState == RecordingState.Paused)
             {
-                if (!_isRecordingStated && !isMuted)
+                if (!_isRecordingStarted && !isMuted)
                 {
                     var offTimeOfTotalSeconds = (DateTimeOffset.Now - _recordingStartTime.Value).TotalSeconds;
 
@@ -181,7 +181,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                     {
                         _wasapiLoopbackCapture.StartRecording();
 
-                        _isRecordingStated = true;
+                        _isRecordingStarted = true;
                     }
                     catch (Exception e)
                     {
@@ -193,7 +193,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                         _wasapiLoopbackCapture?.Dispose();
                         _wasapiLoopbackCapture = null;
 
-                        _isRecordingStated = false;
+                        _isRecordingStarted = false;
 
                         UpdateRecordingState(RecordingState.Unavailable);
 
@@ -212,7 +212,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                 return null;
             }
 
-            if (_isRecordingStated)
+            if (_isRecordingStarted)
             {
                 _recordingStoppedSource = new TaskCompletionSource<bool>();
 

@@ -19,7 +19,7 @@ namespace Velretra.VelretraGIF.Model.Audio
 
         private volatile WaveInEvent _waveInEvent;
 
-        private volatile bool _isRecordingStated;
+        private volatile bool _isRecordingStarted;
 
         private volatile TaskCompletionSource<bool> _recordingStoppedSource;
 
@@ -79,7 +79,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                 {
                     _waveInEvent.StartRecording();
 
-                    _isRecordingStated = true;
+                    _isRecordingStarted = true;
                 }
                 catch (Exception e)
                 {
@@ -88,7 +88,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                     _waveInEvent?.Dispose();
                     _waveInEvent = null;
 
-                    _isRecordingStated = false;
+                    _isRecordingStarted = false;
 
                     UpdateRecordingState(RecordingState.Unavailable);
 
@@ -124,7 +124,7 @@ namespace Velretra.VelretraGIF.Model.Audio
 
             if (_recordingState == RecordingState.Recording || _recordingState == RecordingState.Paused)
             {
-                if (!_isRecordingStated && !isMuted)
+                if (!_isRecordingStarted && !isMuted)
                 {
                     var offTimeOfTotalSeconds = (DateTimeOffset.Now - _recordingStartTime.Value).TotalSeconds;
 
@@ -145,7 +145,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                     {
                         _waveInEvent.StartRecording();
 
-                        _isRecordingStated = true;
+                        _isRecordingStarted = true;
                     }
                     catch (Exception e)
                     {
@@ -154,7 +154,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                         _waveInEvent?.Dispose();
                         _waveInEvent = null;
 
-                        _isRecordingStated = false;
+                        _isRecordingStarted = false;
 
                         UpdateRecordingState(RecordingState.Unavailable);
 
@@ -173,7 +173,7 @@ namespace Velretra.VelretraGIF.Model.Audio
                 return null;
             }
 
-            if (_isRecordingStated)
+            if (_isRecordingStarted)
             {
                 _recordingStoppedSource = new TaskCompletionSource<bool>();
 

@@ -11,18 +11,18 @@ namespace Velretra.VelretraGIF.Model.Capture
         {
             int? temporaryWidth = null;
             int? temporaryHeight = null;
-            double ratioWidthByHeight = (double)videoHeight / videoWidth;
+            double ratioHeightByWidth = (double)videoHeight / videoWidth;
             if (videoWidth > maxWidth)
             {
                 temporaryWidth = maxWidth;
-                temporaryHeight = (int)(ratioWidthByHeight * temporaryWidth);
+                temporaryHeight = (int)(ratioHeightByWidth * temporaryWidth);
             }
 
             if (temporaryHeight > maxHeight ||
                 (temporaryHeight == null && videoHeight > maxHeight))
             {
                 temporaryHeight = maxHeight;
-                temporaryWidth = (int)(maxHeight / ratioWidthByHeight);
+                temporaryWidth = (int)(maxHeight / ratioHeightByWidth);
             }
 
             if (temporaryWidth != null)

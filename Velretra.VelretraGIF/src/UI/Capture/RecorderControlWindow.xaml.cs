@@ -51,8 +51,8 @@ namespace Velretra.VelretraGIF.UI.Capture
                 NativeMethods.SetWindowDisplayAffinity(hWnd, NativeMethods.DisplayAffinity.ExcludeFromCapture);
             }
 
-            var affinity = NativeMethods.GetWindowLong(hWnd, NativeMethods.GWL_EX_STYLE);
-            NativeMethods.SetWindowLong(hWnd, NativeMethods.GWL_EX_STYLE, (affinity | NativeMethods.WS_EX_TOOLWINDOW) & ~NativeMethods.WS_EX_APPWINDOW);
+            var exStyle = NativeMethods.GetWindowLong(hWnd, NativeMethods.GWL_EX_STYLE);
+            NativeMethods.SetWindowLong(hWnd, NativeMethods.GWL_EX_STYLE, (exStyle | NativeMethods.WS_EX_TOOLWINDOW) & ~NativeMethods.WS_EX_APPWINDOW);
             // これをしないとALT-TABで表示される
 
             // DPIチェック

@@ -71,8 +71,8 @@ namespace Velretra.VelretraGIF.UI.Capture
                                         {
                                             var dc2 = g2.GetHdc();
                                             var dc3 = NativeMethods.CreateCompatibleDC(dc2);
-                                            var hBmpTest = bmp.GetHbitmap();
-                                            var ret = NativeMethods.SelectObject(dc3, hBmpTest);
+                                            var hBmpMask = bmp.GetHbitmap();
+                                            var ret = NativeMethods.SelectObject(dc3, hBmpMask);
 
                                             //上半分の描画
                                             using (Graphics g3 = Graphics.FromImage(bmp1))
@@ -86,7 +86,7 @@ namespace Velretra.VelretraGIF.UI.Capture
                                             }
                                             NativeMethods.DeleteDC(NativeMethods.SelectObject(dc3, ret));
                                             NativeMethods.DeleteDC(dc3);
-                                            NativeMethods.DeleteObject(hBmpTest);
+                                            NativeMethods.DeleteObject(hBmpMask);
                                             g2.ReleaseHdc(dc2);
 
                                             //上半分のビットマップを透過処理

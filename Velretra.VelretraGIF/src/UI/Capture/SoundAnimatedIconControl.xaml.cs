@@ -17,14 +17,14 @@ namespace Velretra.VelretraGIF.UI.Capture
             "/Resources/mic-3.svg"
         };
         private static readonly string MicDisabledIcon = "/Resources/mic-disabled.svg";
-        private static readonly List<string> SpeackerEnabledIcons = new List<string>
+        private static readonly List<string> SpeakerEnabledIcons = new List<string>
         {
             "/Resources/sound-0.svg",
             "/Resources/sound-1.svg",
             "/Resources/sound-2.svg",
             "/Resources/sound-3.svg"
         };
-        private static readonly string SpeackerDisabledIcon = "/Resources/sound-disabled.svg";
+        private static readonly string SpeakerDisabledIcon = "/Resources/sound-disabled.svg";
         public static readonly DependencyProperty SoundLevelProperty = DependencyProperty.Register(nameof(SoundLevel), typeof(Model.Capture.SoundLevel), typeof(SoundAnimatedIconControl), new PropertyMetadata(Model.Capture.SoundLevel.Disabled, OnSoundLevelChanged));
         public static readonly DependencyProperty IsMicIconProperty = DependencyProperty.Register(nameof(IsMicIcon), typeof(bool), typeof(SoundAnimatedIconControl), new PropertyMetadata(false, OnIsMicIconChanged));
 
@@ -68,7 +68,7 @@ namespace Velretra.VelretraGIF.UI.Capture
             }
             else
             {
-                ViewModel.Update(SpeackerEnabledIcons, SpeackerDisabledIcon, SoundLevel);
+                ViewModel.Update(SpeakerEnabledIcons, SpeakerDisabledIcon, SoundLevel);
             }
         }
 
