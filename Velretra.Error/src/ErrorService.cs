@@ -22,17 +22,7 @@ namespace Velretra.Error
 
         public void NewError(Exception ex)
         {
-            if (_currentException != null)
-            {
-                // nested
-                return;       
-            }
-
-            _errorCollectService.SendExceptionAsync(ex);
-
-            _currentException = ex;
-            _currentMessage = null;
-            OnNewError?.Invoke(this, new NewErrorEventArgs(ex, null));
+            NewError(ex, null);
         }
 
         public void NewError(Exception ex, string message)
